@@ -1,0 +1,33 @@
+using System;
+
+namespace ArcInstaller
+{
+    /// <summary>
+    /// Maps flag enum values to the remote flag key strings.
+    /// </summary>
+    internal static class FeatureFlags
+    {
+        internal enum Keys
+        {
+            MinimumWindowsInstallVersion,
+            DownloadPackagesManually
+        }
+
+        private static class KeyValues
+        {
+            internal const string MinimumWindowsInstallVersion = "windows-install-min-version";
+            internal const string DownloadPackagesManually = "download-packages-manually";
+        }
+
+        internal static string Get(Keys key)
+        {
+            // A new Keys member needs a case here; otherwise Get throws ArgumentException.
+            return key switch
+            {
+                Keys.MinimumWindowsInstallVersion => KeyValues.MinimumWindowsInstallVersion,
+                Keys.DownloadPackagesManually => KeyValues.DownloadPackagesManually,
+                _ => throw new ArgumentException($"Unkown {nameof(key)}: {key}")
+            };
+        }
+    }
+}
