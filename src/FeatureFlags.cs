@@ -1,3 +1,4 @@
+using LaunchDarkly.Sdk.Client;
 using System;
 
 namespace ArcInstaller
@@ -29,5 +30,11 @@ namespace ArcInstaller
                 _ => throw new ArgumentException($"Unkown {nameof(key)}: {key}")
             };
         }
+
+        internal static int GetMinimumInstallVersion(this LdClient client, int defaultValue) =>
+            client.IntVariation(Get(Keys.MinimumWindowsInstallVersion), defaultValue);
+
+        internal static bool GetDownloadPackagesManually(this LdClient client, bool defaultValue) =>
+            client.BoolVariation(Get(Keys.DownloadPackagesManually), defaultValue);
     }
 }

@@ -23,7 +23,8 @@ namespace ArcInstaller
         internal static PackageManager manager = new PackageManager();
 
         /// <summary>
-        /// Static and shared by every install and by Cancel, so they all act on the same group.
+        /// Static, so Cancel acts on the group of the install under way. Each InstallArc starts a
+        /// new group, so a retry does not wait again on the operations of a failed attempt.
         /// </summary>
         private static InstallOperationGroup installOperation = new InstallOperationGroup();
         private static string LogFile = Path.Combine(Path.GetTempPath(), ".arcinstall");
@@ -226,7 +227,7 @@ namespace ArcInstaller
         private static bool IsPackageInstalled(Package package)
         {
             // An empty SID makes PackageManager look up the current user.
-            return manager.FindPackageForUser(string.Empty, package.PackageFamilyName()) != null;
+            return manager.FindPackagesForUser(string.Empty, package.PackageFamilyName()).Any();
         }
 
         /// <summary>
@@ -336,6 +337,7 @@ namespace ArcInstaller
             Action<DeploymentProgress> installProgress = (DeploymentProgress args) =>
             {
                 double percent = args.percentage;
+                WriteProgressPercentToLog(args.percentage);
                 // AddPackageAsync downloads and installs in one operation. Progress below
                 // DownloadThreshold (80) is shown as Downloading, and from 80 upward as
                 // Installing.
@@ -361,6 +363,7 @@ namespace ArcInstaller
         /// </summary>
         internal static async Task<bool> InstallArc(AppInstaller.AppInstaller appInstaller, Action<InstallStatus> progress)
         {
+            installOperation = new InstallOperationGroup();
             UpdateProgressFromLogFile(progress);
 
             try

@@ -106,10 +106,9 @@ namespace ArcInstaller
 
             SentrySdk.Init(options =>
             {
-                options.Dsn = "YOUR_SENTRY_DSN";
+                options.Dsn = InstallerData.sentryDsn;
                 options.AutoSessionTracking = true;
                 options.IsGlobalModeEnabled = false;
-                options.EnableTracing = true;
                 options.Debug = true;
                 options.TracesSampleRate = 0.1; // Collect 10% of all transactions, to avoid soaing
                 options.DiagnosticLogger = new FileDiagnosticLogger(LogFile, false);
@@ -149,7 +148,7 @@ namespace ArcInstaller
         /// Captures an exception and records it within Sentry.
         /// This is shared between the installer UI and unattend modes
         /// </summary>
-        internal static async Task CaptureInstallerError(Exception exception, bool userReported, bool isSilentInstall)
+        internal static async Task CaptureInstallerError(Exception exception, bool userReported = true, bool isSilentInstall = false)
         {
             SentrySdk.CaptureException(exception, scope =>
             {
