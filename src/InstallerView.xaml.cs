@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Windows.UI.Xaml;
@@ -6,6 +7,7 @@ using Windows.UI.Xaml.Controls;
 
 using System.Collections.Generic;
 using Windows.UI.Xaml.Media.Imaging;
+using Windows.Graphics.Imaging;
 using Windows.System;
 using System.Threading;
 using Sentry;
@@ -27,6 +29,43 @@ public class InstallerView : UserControl
     private DispatcherQueue queue;
 
     private double lastCheckPercentage;
+
+    public InstallerView()
+    {
+        LogoImageSource = new SoftwareBitmapSource();
+        StatusUpdateTextBlock = new TextBlock
+        {
+            Margin = new Thickness(0, 24, 0, 12),
+            HorizontalAlignment = HorizontalAlignment.Center,
+            TextWrapping = TextWrapping.Wrap,
+        };
+        DownloadProgress = new DownloadProgressBar { HorizontalAlignment = HorizontalAlignment.Center };
+        Content = new StackPanel
+        {
+            VerticalAlignment = VerticalAlignment.Center,
+            Children =
+            {
+                new Image { Source = LogoImageSource, Width = 128, Height = 128 },
+                StatusUpdateTextBlock,
+                DownloadProgress,
+            },
+        };
+        queue = DispatcherQueue.GetForCurrentThread();
+        _ = LoadLogo();
+        Loaded += InstallerView_Loaded;
+    }
+
+    /// <summary>
+    /// A SoftwareBitmapSource takes premultiplied BGRA, so the channel's logo is decoded from PNG.
+    /// </summary>
+    private async Task LoadLogo()
+    {
+        using var png = new MemoryStream();
+        LogoHelper.LogoForChannel(InstallerData.channel).Save(png, System.Drawing.Imaging.ImageFormat.Png);
+        var decoder = await BitmapDecoder.CreateAsync(png.AsRandomAccessStream());
+        var bitmap = await decoder.GetSoftwareBitmapAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied);
+        await LogoImageSource.SetBitmapAsync(bitmap);
+    }
 
     /// <summary>
     /// Returns true when the installer may close and false when the user keeps installing. The

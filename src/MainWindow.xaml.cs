@@ -14,6 +14,29 @@ namespace ArcInstaller
     /// </summary>
     public partial class MainWindow : AcrylicWindow
     {
+        public MainWindow()
+        {
+            InitializeComponent();
+            Icon = LogoHelper.IconForChannel(InstallerData.channel).ToImageSource();
+            Closing += MainWindow_Closing;
+            InstallerHost.Child.Loaded += Child_Loaded;
+
+            // The window handle, and with it the hosted content, is made without showing the
+            // window: Child_Loaded shows it.
+            new WindowInteropHelper(this).EnsureHandle();
+        }
+
+        /// <summary>
+        /// A part that the template lacks is skipped.
+        /// </summary>
+        private void UpdateTemplateChild<T>(string name, Action<T> update) where T : FrameworkElement
+        {
+            if (GetTemplateChild(name) is T child)
+            {
+                update(child);
+            }
+        }
+
         /// <summary>
         /// This is shorthand for template parts that only need FrameworkElement members.
         /// </summary>
