@@ -25,6 +25,7 @@ public sealed class ReleaseServer : IDisposable
     private readonly HttpListener listener = new();
     public ConcurrentDictionary<string, byte[]> Files { get; } = new();
     public ConcurrentDictionary<string, int> Requests { get; } = new();
+    public ConcurrentQueue<string> Posted { get; } = new();
     public TimeSpan ChunkDelay { get; set; } = TimeSpan.Zero;
     public string BaseUrl { get; }
 
@@ -52,6 +53,14 @@ public sealed class ReleaseServer : IDisposable
                 Requests.AddOrUpdate(path, 1, (_, n) => n + 1);
                 try
                 {
+                    if (context.Request.HttpMethod == "POST")
+                    {
+                        var body = context.Request.Headers["Content-Encoding"] == "gzip"
+                            ? new GZipStream(context.Request.InputStream, CompressionMode.Decompress)
+                            : context.Request.InputStream;
+                        Posted.Enqueue(await new StreamReader(body).ReadToEndAsync());
+                        return;
+                    }
                     if (!Files.TryGetValue(path, out var bytes))
                     {
                         context.Response.StatusCode = 404;
@@ -143,6 +152,12 @@ public abstract class InstallTestBase : IDisposable
         xml.Append(packages.Length > 1 ? "</Dependencies>" : "").Append("</AppInstaller>");
         Server.Files[ManifestPath] = Encoding.UTF8.GetBytes(xml.ToString());
     }
+
+    /// <summary>
+    /// Registers a published package straight through the PackageManager, as an earlier install would.
+    /// </summary>
+    protected void Register(string name) =>
+        Assert.True(Installer.manager.AddPackageAsync(new Uri($"{Server.BaseUrl}/packages/{name}.msix"), null, default, null).WaitForCompletion(_ => { }).IsRegistered);
 
     protected static bool IsRegistered(string name) =>
         Installer.manager.FindPackagesForUser(string.Empty, $"{name}_{AppInstaller.Package.PublisherId(Publisher)}").GetEnumerator().MoveNext();

@@ -15,8 +15,9 @@ public class SilentInstallTests : InstallTestBase
     public async Task LegacyPathRegistersTheMainPackageAndTheMissingDependency()
     {
         Publish(("Arc", Msix("Arc")), ("Runtime", Msix("Runtime")), ("Framework", Msix("Framework")));
-        var framework = Installer.manager.AddPackageAsync(new Uri($"{Server.BaseUrl}/packages/Framework.msix"), null, default, null);
-        Assert.True(framework.WaitForCompletion(_ => { }).IsRegistered);
+        Register("Framework");
+        // Progress reached before the installer attaches its handler is not reported.
+        Server.ChunkDelay = TimeSpan.FromMilliseconds(10);
 
         await Silent().Install();
 
@@ -32,7 +33,8 @@ public class SilentInstallTests : InstallTestBase
     public async Task ManualDownloadsGoToTempAndInstallFromThere()
     {
         OfflineFlagStore.Flags[FeatureFlags.Get(FeatureFlags.Keys.DownloadPackagesManually)] = true;
-        Publish(("Arc", Msix("Arc")), ("Runtime", Msix("Runtime")));
+        Publish(("Arc", Msix("Arc")), ("Runtime", Msix("Runtime")), ("Framework", Msix("Framework")));
+        Register("Framework");
         var downloaded = new System.Collections.Generic.List<string>();
         using var watcher = new System.IO.FileSystemWatcher(Temp, "*.msix") { EnableRaisingEvents = true };
         watcher.Created += (_, e) => { lock (downloaded) downloaded.Add(e.Name!); };
@@ -43,6 +45,7 @@ public class SilentInstallTests : InstallTestBase
         Assert.True(IsRegistered("Runtime"));
         Assert.Equal(1, RequestsFor("Arc"));
         Assert.Equal(1, RequestsFor("Runtime"));
+        Assert.Equal(1, RequestsFor("Framework"));
         lock (downloaded) Assert.Equal(["Arc.1.0.0.0.msix", "Runtime.1.0.0.0.msix"], downloaded.Select(n => n[(n.LastIndexOf('\\') + 1)..]).Order());
         Assert.StartsWith("Downloading", Console.ToString());
     }
