@@ -1,7 +1,8 @@
 // Stand-in for the LaunchDarkly client SDK (LaunchDarkly.ClientSdk), which the package registry
 // here does not serve: only the members that LaunchDarklyClient.cs and FeatureFlags.cs call. No
 // LaunchDarkly service is reachable, so, as the SDK does offline, a variation answers from the
-// in-memory flag store, else with the caller's default. Nothing fills the store but a test.
+// in-memory flag store, else with the caller's default. Nothing fills the store but a test. With
+// no service to evaluate flags for a context, the context and configuration carry nothing.
 using System;
 using System.Collections.Concurrent;
 
@@ -9,25 +10,13 @@ namespace LaunchDarkly.Sdk
 {
     public sealed class Context
     {
-        public string Key { get; private init; }
-        public bool Anonymous { get; private init; }
-
-        public static ContextBuilder Builder(string key) => new(key);
+        public static ContextBuilder Builder(string key) => new();
 
         public sealed class ContextBuilder
         {
-            private readonly string key;
-            private bool anonymous;
+            public ContextBuilder Anonymous(bool anonymous) => this;
 
-            internal ContextBuilder(string key) => this.key = key;
-
-            public ContextBuilder Anonymous(bool anonymous)
-            {
-                this.anonymous = anonymous;
-                return this;
-            }
-
-            public Context Build() => new() { Key = key, Anonymous = anonymous };
+            public Context Build() => new();
         }
     }
 }
@@ -36,32 +25,16 @@ namespace LaunchDarkly.Sdk.Client
 {
     public sealed class Configuration
     {
-        public string MobileKey { get; private init; }
-        public bool GenerateAnonymousKeys { get; private init; }
-
-        public static ConfigurationBuilder Builder(string mobileKey, ConfigurationBuilder.AutoEnvAttributes autoEnvAttributes) =>
-            new(mobileKey);
-
-        internal static Configuration Create(string mobileKey, bool generateAnonymousKeys) =>
-            new() { MobileKey = mobileKey, GenerateAnonymousKeys = generateAnonymousKeys };
+        public static ConfigurationBuilder Builder(string mobileKey, ConfigurationBuilder.AutoEnvAttributes autoEnvAttributes) => new();
     }
 
     public sealed class ConfigurationBuilder
     {
         public enum AutoEnvAttributes { Enabled, Disabled }
 
-        private readonly string mobileKey;
-        private bool generateAnonymousKeys;
+        public ConfigurationBuilder GenerateAnonymousKeys(bool generateAnonymousKeys) => this;
 
-        internal ConfigurationBuilder(string mobileKey) => this.mobileKey = mobileKey;
-
-        public ConfigurationBuilder GenerateAnonymousKeys(bool generateAnonymousKeys)
-        {
-            this.generateAnonymousKeys = generateAnonymousKeys;
-            return this;
-        }
-
-        public Configuration Build() => Configuration.Create(mobileKey, generateAnonymousKeys);
+        public Configuration Build() => new();
     }
 
     /// <summary>
@@ -76,22 +49,10 @@ namespace LaunchDarkly.Sdk.Client
     {
         public static LdClient Instance { get; private set; }
 
-        public Context Context { get; }
-
-        private LdClient(Context context) => Context = context;
-
         /// <summary>
-        /// With no service to wait for, the client is ready at once. An anonymous context gets a
-        /// generated key when the configuration asks for one.
+        /// With no service to wait for, the client is ready at once.
         /// </summary>
-        public static LdClient Init(Configuration config, Context context, TimeSpan maxWaitTime)
-        {
-            if (config.GenerateAnonymousKeys && context.Anonymous)
-            {
-                context = Context.Builder(Guid.NewGuid().ToString()).Anonymous(true).Build();
-            }
-            return Instance = new LdClient(context);
-        }
+        public static LdClient Init(Configuration config, Context context, TimeSpan maxWaitTime) => Instance = new LdClient();
 
         public int IntVariation(string key, int defaultValue = 0) => Variation(key, defaultValue);
 
