@@ -88,8 +88,7 @@ internal class SilentInstaller
             DesktopShortcut.Create(package);
         }
 
-        var entry = package.GetAppListEntries().FirstOrDefault();
-        if (options.LaunchInstalledApplication && entry is not null && !await entry.LaunchAsync())
+        if (options.LaunchInstalledApplication && package.GetAppListEntries().FirstOrDefault() is { } entry && !await entry.LaunchAsync())
         {
             SentrySdk.AddBreadcrumb("Arc did not launch");
         }
