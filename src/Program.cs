@@ -29,7 +29,7 @@ namespace ArcInstaller
         /// <summary>
         /// Asks if we're running under "the alternative" current executable
         /// </summary>
-        private static bool IsRelaunched => Assembly.GetExecutingAssembly().Location.Contains(AppRelaunchPrefix);
+        private static bool IsRelaunched => Environment.ProcessPath.Contains(AppRelaunchPrefix);
 
         /// <summary>
         /// Check if we should do an auto-relaunch
@@ -50,7 +50,7 @@ namespace ArcInstaller
         {
             try
             {
-                var currentExecutable = Assembly.GetExecutingAssembly().Location;
+                var currentExecutable = Environment.ProcessPath;
 
                 // copy it to a temporary location
                 var fileName = Path.GetFileName(currentExecutable);
@@ -180,7 +180,12 @@ namespace ArcInstaller
                 return 0;
             }
 
-            return RunInstall();
+            var exitCode = RunInstall();
+            // Sentry's exit handler writes to its diagnostic log after that log is closed, which
+            // aborts the process and loses the exit code; closing Sentry first (it flushes too)
+            // avoids it.
+            SentrySdk.Close();
+            return exitCode;
         }
 
         private static async Task PerformSilentInstallation()
