@@ -62,6 +62,7 @@ public class InstallerView : UserControl
     {
         using var png = new MemoryStream();
         LogoHelper.LogoForChannel(InstallerData.channel).Save(png, System.Drawing.Imaging.ImageFormat.Png);
+        png.Position = 0;
         var decoder = await BitmapDecoder.CreateAsync(png.AsRandomAccessStream());
         var bitmap = await decoder.GetSoftwareBitmapAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied);
         await LogoImageSource.SetBitmapAsync(bitmap);
