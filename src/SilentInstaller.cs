@@ -34,11 +34,9 @@ internal class SilentInstaller
                 throw HResultException.ApplicationInUse;
             }
 
-            if (options.PerformFakeInstall ? await DoFakeInstall() : await DoInstall())
-            {
-                Console.WriteLine("Install complete");
-                await FinishInstall();
-            }
+            await (options.PerformFakeInstall ? DoFakeInstall() : DoInstall());
+            Console.WriteLine("Install complete");
+            await FinishInstall();
         }
         catch (Exception ex)
         {
@@ -53,7 +51,7 @@ internal class SilentInstaller
 
     private static void WriteProgress(InstallStatus status) => Console.WriteLine($"{status.State}: {status.Percent:0}%");
 
-    private static async Task<bool> DoFakeInstall()
+    private static async Task DoFakeInstall()
     {
         // Ten steps of 10% one second apart, as in the UI's fake install.
         for (uint i = 10; i <= 100; i += 10)
@@ -61,17 +59,15 @@ internal class SilentInstaller
             await Task.Delay(1000);
             WriteProgress(new InstallStatus { Percent = i, State = i > 80 ? ProgressState.Installing : ProgressState.Downloading });
         }
-        return true;
     }
 
-    private static async Task<bool> DoInstall()
+    private static async Task DoInstall()
     {
         var appInstaller = await AppInstaller.Downloader.DownloadAndDeserialize(Installer.BuildAppInstallerUrl());
         if (!await Installer.InstallArc(appInstaller, WriteProgress))
         {
             throw HResultException.UnableToRegisterPackage;
         }
-        return true;
     }
 
     private async Task FinishInstall()
