@@ -99,9 +99,9 @@ namespace ArcInstaller
                 {
                     try
                     {
-                        // A match requires the process to have been started from this package's
+                        // A match requires the process to run the executable in this package's
                         // install folder.
-                        if (p.StartInfo.FileName == $"{arcPackage.InstalledPath}\\Arc.exe")
+                        if (p.MainModule?.FileName == $"{arcPackage.InstalledPath}\\Arc.exe")
                         {
                             return true;
                         }

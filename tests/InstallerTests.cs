@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -134,6 +135,27 @@ public class InstallerTests : InstallTestBase
 
         Assert.False(IsRegistered("Arc"));
         Assert.False(File.Exists(DownloadPath("Arc")));
+    }
+
+    [Fact]
+    public void AppRunningFromItsInstallFolderIsInUse()
+    {
+        Publish(("Arc", Msix("Arc")));
+        Register("Arc");
+        var arc = Installer.manager.FindPackagesForUser(string.Empty, $"Arc_{AppInstaller.Package.PublisherId(Publisher)}").First();
+        // A process named Arc whose executable is "{InstalledPath}\Arc.exe" (one file name here),
+        // started through a link named Arc.
+        File.Copy("/bin/sleep", $"{arc.InstalledPath}\\Arc.exe", overwrite: true);
+        File.CreateSymbolicLink(Path.Combine(Temp, "Arc"), $"{arc.InstalledPath}\\Arc.exe");
+        using var process = Process.Start(Path.Combine(Temp, "Arc"), "30");
+        try
+        {
+            Assert.True(IsArcRunning(arc));
+        }
+        finally
+        {
+            process.Kill();
+        }
     }
 
     [Fact]
