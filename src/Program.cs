@@ -46,7 +46,7 @@ namespace ArcInstaller
         /// 
         /// This is required because our installation model is deleting the old version
         /// </summary>
-        public static void CopyAndRelaunchProgram()
+        public static int CopyAndRelaunchProgram()
         {
             try
             {
@@ -78,13 +78,14 @@ namespace ArcInstaller
                 });
 
                 // This waits at most 15 minutes (900,000 ms). If the copy is still running, the
-                // temporary folder is left in place.
+                // temporary folder is left in place and 0 is returned.
                 if (process.WaitForExit((int)TimeSpan.FromMinutes(15).TotalMilliseconds))
                 {
                     Console.WriteLine("Relaunch process has finished");
 
                     // Once done, we recursively delete this directory and remove it (long tail)
                     Directory.Delete(subDirectory, recursive: true);
+                    return process.ExitCode;
                 }
             }
             catch (Exception ex)
@@ -95,6 +96,7 @@ namespace ArcInstaller
                 throw;
             }
 
+            return 0;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -173,11 +175,10 @@ namespace ArcInstaller
                 }
             }
 
-            // The original process returns 0 regardless of how the relaunched copy ends.
+            // The original process returns the exit code of the relaunched copy.
             if (!IsRelaunched && ShouldCopy)
             {
-                CopyAndRelaunchProgram();
-                return 0;
+                return CopyAndRelaunchProgram();
             }
 
             var exitCode = RunInstall();
