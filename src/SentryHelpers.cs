@@ -174,16 +174,17 @@ namespace ArcInstaller
         /// <summary>
         /// Get the current local user and decide if it's work or personal account
         /// </summary>
-        internal static readonly Task<(UserType Type, string userId)> GetUserTask = Task.Run(async () =>
+        internal static readonly Task<(UserType? Type, string userId)> GetUserTask = Task.Run(async () =>
         {
             // This task starts once, when the class is first used, and every event waits on the
-            // same result.
+            // same result. With no user found, the user type is unknown and only the system id is
+            // hashed.
             var user = await GetCurrentUser();
-            var userId = await GetUserId(user);
+            var userId = user is null ? "" : await GetUserId(user);
             var systemId = GetSystemId();
 
             // The principal name and system id are hashed together, so neither is sent as it is.
-            return (user.Type, GetHashString(userId + systemId));
+            return (user?.Type, GetHashString(userId + systemId));
         });
 
         /// <summary>
