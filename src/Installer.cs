@@ -270,9 +270,11 @@ namespace ArcInstaller
                     File.Delete(downloadedPackage.Path);
                 }
 
+                // Packages download one after another, so the earlier ones' bytes are final here.
+                var bytesOfEarlierPackages = totalBytesDownloaded;
                 downloadedPackage.Downloading += (DownloadedPackage sender, DownloadingPackageArgs args) =>
                 {
-                    totalBytesDownloaded = args.TotalBytesDownloaded;
+                    totalBytesDownloaded = bytesOfEarlierPackages + args.TotalBytesDownloaded;
                     var status = new InstallStatus { Percent = (totalBytesDownloaded / totalBytes) * 100, State = ProgressState.Downloading };
                     progress.Invoke(status);
                 };
@@ -290,13 +292,12 @@ namespace ArcInstaller
             {
                 downloads++;
 
-                // The path is logged before the install is queued, so a restart treats this file
-                // as a finished download.
-                WriteDownloadToLogFile(package);
-
                 var downloadedPackage = new Uri(package.Path);
                 if (package.Status == AsyncStatus.Completed)
                 {
+                    // The path is logged before the install is queued, so a restart treats this
+                    // file as a finished download.
+                    WriteDownloadToLogFile(package);
                     installOperation.AddOperation(manager.AddPackageAsync(downloadedPackage, null, DeploymentOptions.ForceApplicationShutdown, manager.GetDefaultPackageVolume()));
                 }
                 else
@@ -323,7 +324,8 @@ namespace ArcInstaller
                     return false;
                 }
             }
-            return true;
+            // A download that did not complete (canceled) leaves the group short of Completed.
+            return installOperation.Status == AsyncStatus.Completed;
         }
 
         private static async Task<bool> InstallArcLegacy(AppInstaller.AppInstaller appInstaller, Action<InstallStatus> progress)

@@ -116,6 +116,8 @@ public class InstallerTests : InstallTestBase
         // The log holds a path, not a percent: the run is reported as interrupted at 0.
         Assert.Equal(ProgressState.PreviouslyTerminated, reports[0].State);
         Assert.Equal(0, reports[0].Percent);
+        // The downloaded bytes add up over the packages.
+        Assert.Equal(100, reports.Last(report => report.State == ProgressState.Downloading).Percent);
         Assert.Equal(0, RequestsFor("Arc"));
         Assert.Equal(1, RequestsFor("Runtime"));
         Assert.True(IsRegistered("Arc"));
@@ -130,7 +132,7 @@ public class InstallerTests : InstallTestBase
         Server.ChunkDelay = TimeSpan.FromMilliseconds(50);
         Task cancel = null;
 
-        await InstallArc(await Manifest(), status => cancel ??= status.State == ProgressState.Downloading ? Task.Run(Installer.Cancel) : null);
+        Assert.False(await InstallArc(await Manifest(), status => cancel ??= status.State == ProgressState.Downloading ? Task.Run(Installer.Cancel) : null));
         await cancel;
 
         Assert.False(IsRegistered("Arc"));
