@@ -54,7 +54,7 @@ namespace ArcInstaller
 
                 // ResponseHeadersRead returns once the headers arrive, so the body can be streamed
                 // with progress.
-                HttpResponseMessage response = await HttpClient.GetAsync(
+                using HttpResponseMessage response = await HttpClient.GetAsync(
                     Package.Uri,
                     HttpCompletionOption.ResponseHeadersRead,
                     cancellationToken);
@@ -75,7 +75,7 @@ namespace ArcInstaller
                     TotalBytes = responseContentLength.GetValueOrDefault()
                 });
 
-                Stream responseStream = await response.Content.ReadAsStreamAsync();
+                using Stream responseStream = await response.Content.ReadAsStreamAsync();
 
                 cancellationToken.ThrowIfCancellationRequested();
 

@@ -11,7 +11,7 @@ static class ScopeExtension
         // still goes ahead.
         try
         {
-            var controller = new System.ServiceProcess.ServiceController(serviceName);
+            using var controller = new System.ServiceProcess.ServiceController(serviceName);
 
             scope.SetTag($"{serviceName} Status", $"{controller.Status}");
         }
