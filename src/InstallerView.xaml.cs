@@ -148,11 +148,12 @@ public class InstallerView : UserControl
 
     /// <summary>
     /// Text and bar change on the dispatcher queue. Status is assigned right away on the calling
-    /// thread.
+    /// thread, so the previous state is read before that.
     /// </summary>
     private void UpdateStatus(InstallStatus status)
     {
         var newPercentage = status.Percent;
+        var previousState = Status.State;
         OnUIThread(() =>
         {
             switch (status.State)
@@ -160,7 +161,8 @@ public class InstallerView : UserControl
                 case ProgressState.NotProgressing:
                     SentrySdk.AddBreadcrumb("Install Not Progressing");
                     StatusUpdateTextBlock.Text = "Hmm... progress has stalled. We'll continue once we're connected to the internet!";
-                    break;
+                    // The bar stays where it is: its percent is not scaled to a stage here.
+                    return;
                 case ProgressState.Queued:
                     SentrySdk.AddBreadcrumb("Install Queued");
                     StatusUpdateTextBlock.Text = "Install will begin momentarily";
@@ -173,7 +175,7 @@ public class InstallerView : UserControl
                     StatusUpdateTextBlock.Text = "Time for a new internet!";
                     break;
                 case ProgressState.Downloading:
-                    if (Status.State != ProgressState.Downloading)
+                    if (previousState != ProgressState.Downloading)
                     {
                         StatusUpdateTextBlock.Text = "Alright, here we go!";
                     }
@@ -295,6 +297,7 @@ public class InstallerView : UserControl
             if (Installer.IsArcRunning(arcPackage))
             {
                 await ContentDialogs.ShowAsync(ArcInUseDialog.Create(XamlRoot));
+                transaction.Finish();
                 return false;
             }
             transaction.SetTag("IsArcAlreadyInstalled", "true");
@@ -306,6 +309,7 @@ public class InstallerView : UserControl
         }
         // Only the exact value "true" selects the simulated run.
         var success = Environment.GetEnvironmentVariable("DO_FAKE_ARC_INSTALL") == "true" ? await DoFakeInstall() : await DoInstall();
+        transaction.Finish();
         return success;
     }
 
