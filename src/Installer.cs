@@ -308,11 +308,13 @@ namespace ArcInstaller
                 }
             }
 
+            // Installs are awaited one after another, so progress adds the ones already done.
+            var installed = 0;
             Action<DeploymentProgress> installProgress = (DeploymentProgress args) =>
             {
-                // downloads also counts a package that stopped the loop. For example, 60% with 3
-                // downloads reports 20%.
-                var totalPercent = (double)args.percentage / downloads;
+                // downloads also counts a package that stopped the loop. For example, 60% of the
+                // second of 3 downloads reports 53%.
+                var totalPercent = (installed * 100d + args.percentage) / downloads;
                 ProgressState state = args.state == DeploymentProgressState.Queued ? ProgressState.Queued : ProgressState.Installing;
                 progress.Invoke(new InstallStatus { Percent = totalPercent, State = state });
             };
@@ -323,6 +325,7 @@ namespace ArcInstaller
                 {
                     return false;
                 }
+                installed++;
             }
             // A download that did not complete (canceled) leaves the group short of Completed.
             return installOperation.Status == AsyncStatus.Completed;
