@@ -35,7 +35,7 @@ namespace ArcInstaller
         {
             // Builds from 22000 upward are Windows 11, so a lower minimum means Windows 10 is
             // allowed.
-            return MinWindowsBuildNumber < 22000;
+            return MinWindowsBuildNumber < DeviceHelpers.Windows11BuildNumber;
         }
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace ArcInstaller
         {
             get
             {
-                int DefaultBuildNumber = 18362;
+                int DefaultBuildNumber = DeviceHelpers.Windows10_19H1BuildNumber;
                 try
                 {
                     var client = LaunchDarklyClient.Get();
@@ -68,7 +68,7 @@ namespace ArcInstaller
             {
                 // For example, 18362 gives "10.0.18362.0", and 22000 or more gives "11".
                 var MinBuildNumber = MinWindowsBuildNumber;
-                if(MinBuildNumber < 22000)
+                if(MinBuildNumber < DeviceHelpers.Windows11BuildNumber)
                 {
                     return $"10.0.{MinBuildNumber}.0";
                 } else

@@ -254,7 +254,7 @@ public class InstallerView : UserControl
             {
                 Thread.Sleep(1000);
                 i += 10;
-                UpdateStatus(new InstallStatus { Percent = i, State = i > 80 ? ProgressState.Installing : ProgressState.Downloading });
+                UpdateStatus(new InstallStatus { Percent = i, State = i > DownloadThreshold ? ProgressState.Installing : ProgressState.Downloading });
             }
             Thread.Sleep(1000000);  // about 16 minutes
             return true;

@@ -57,7 +57,7 @@ internal class SilentInstaller
         for (uint i = 10; i <= 100; i += 10)
         {
             await Task.Delay(1000);
-            WriteProgress(new InstallStatus { Percent = i, State = i > 80 ? ProgressState.Installing : ProgressState.Downloading });
+            WriteProgress(new InstallStatus { Percent = i, State = i > DownloadThreshold ? ProgressState.Installing : ProgressState.Downloading });
         }
     }
 
