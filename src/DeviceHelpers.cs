@@ -19,11 +19,11 @@ namespace ArcInstaller
 
         internal const int Windows11BuildNumber = 22000;
         internal const int Windows10_19H1BuildNumber = 18362;
-        internal static bool IsCurrentOSAtLeastWindows10Build(int version)
+        internal static bool IsCurrentOSAtLeastWindows10Build(int buildNumber)
         {
             // Compares against 10.0.build.0. For example, 10.0.22621.0 passes for
             // Windows11BuildNumber 22000.
-            return GetCurrentOSVersion() >= new Version(10, 0, version, 0);
+            return GetCurrentOSVersion() >= new Version(10, 0, buildNumber, 0);
         }
 
         internal static bool IsWindows11OrGreater()

@@ -82,15 +82,15 @@ namespace ArcInstaller
                 using FileStream fileStream = new(Path, FileMode.Create);
 
                 // The buffer is about 1 MB. Progress fires once per read.
-                byte[] bits = new byte[1024000];
+                byte[] buffer = new byte[1024000];
                 int bytesRead = 0;
                 int totalBytesRead = 0;
 
-                while ((bytesRead = await responseStream.ReadAsync(bits, 0, bits.Length)) > 0)
+                while ((bytesRead = await responseStream.ReadAsync(buffer, 0, buffer.Length)) > 0)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
-                    await fileStream.WriteAsync(bits, 0, bytesRead);
+                    await fileStream.WriteAsync(buffer, 0, bytesRead);
 
                     totalBytesRead += bytesRead;
 

@@ -206,11 +206,11 @@ namespace ArcInstaller
             catch { }
         }
 
-        private static void WriteDownloadToLogFile(DownloadedPackage downloadedPath)
+        private static void WriteDownloadToLogFile(DownloadedPackage downloadedPackage)
         {
             try
             {
-                File.AppendAllText(LogFile, downloadedPath.Path);
+                File.AppendAllText(LogFile, downloadedPackage.Path);
             }
             catch { }
         }
@@ -292,13 +292,13 @@ namespace ArcInstaller
             {
                 downloads++;
 
-                var downloadedPackage = new Uri(package.Path);
+                var packageUri = new Uri(package.Path);
                 if (package.Status == AsyncStatus.Completed)
                 {
                     // The path is logged before the install is queued, so a restart treats this
                     // file as a finished download.
                     WriteDownloadToLogFile(package);
-                    installOperation.AddOperation(manager.AddPackageAsync(downloadedPackage, null, DeploymentOptions.ForceApplicationShutdown, manager.GetDefaultPackageVolume()));
+                    installOperation.AddOperation(manager.AddPackageAsync(packageUri, null, DeploymentOptions.ForceApplicationShutdown, manager.GetDefaultPackageVolume()));
                 }
                 else
                 {

@@ -206,9 +206,9 @@ namespace ArcInstaller
                 CreateDesktopShortcut: desktopShortcut,
                 LaunchInstalledApplication: launch);
 
-            var manager = new SilentInstaller(options);
+            var installer = new SilentInstaller(options);
 
-            await manager.Install();
+            await installer.Install();
         }
     }
 }
