@@ -29,9 +29,9 @@ namespace ArcInstaller
                 var shellType = Marshal.GetTypeFromCLSID(new System.Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8"));
                 dynamic shell = Activator.CreateInstance(shellType);
 
-                var shortcutPath = $"{((dynamic)shell.SpecialFolders).Item("Desktop")}\\{GetShortcutDisplayName()}.lnk";
+                var shortcutPath = $"{shell.SpecialFolders.Item("Desktop")}\\{GetShortcutDisplayName()}.lnk";
 
-                var shortcut = (IWshShortcut)((dynamic)shell).CreateShortcut(shortcutPath);
+                var shortcut = (IWshShortcut)shell.CreateShortcut(shortcutPath);
 
                 shortcut.Description = "Shortcut for Arc";
                 shortcut.Hotkey = "Ctrl+Shift+A";

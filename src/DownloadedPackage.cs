@@ -17,8 +17,7 @@ namespace ArcInstaller
         {
             // The file name comes from the package name and version, for example "App.1.2.3.msix".
             // A later run for the same version finds the file and reuses it.
-            var filePath = System.Environment.GetEnvironmentVariable("TEMP") + @"\" + package.Name + "." + package.Version + ".msix";
-            Path = filePath;
+            Path = System.Environment.GetEnvironmentVariable("TEMP") + @"\" + package.Name + "." + package.Version + ".msix";
             Package = package;
         }
 

@@ -341,13 +341,12 @@ namespace ArcInstaller
 
             Action<DeploymentProgress> installProgress = (DeploymentProgress args) =>
             {
-                double percent = args.percentage;
                 WriteProgressPercentToLog(args.percentage);
                 // AddPackageAsync downloads and installs in one operation. Progress below
                 // DownloadThreshold (80) is shown as Downloading, and from 80 upward as
                 // Installing.
                 var state = args.state == DeploymentProgressState.Queued ? ProgressState.Queued : args.percentage < DownloadThreshold ? ProgressState.Downloading : ProgressState.Installing;
-                progress.Invoke(new InstallStatus { Percent = percent, State = state });
+                progress.Invoke(new InstallStatus { Percent = args.percentage, State = state });
             };
 
             await foreach (var result in installOperation.WaitForCompletion(installProgress))

@@ -49,7 +49,7 @@ namespace ArcInstaller
             {
                 textBlock.Inlines.Add(new Run()
                 {
-                    Text = $$"""We're working hard on Arm64 support. Sign up for updates """
+                    Text = """We're working hard on Arm64 support. Sign up for updates """
                 });
 
                 var hyperlink = new Hyperlink()

@@ -61,8 +61,7 @@ namespace ArcInstaller
 
         private static async Task<string> GetUserId(User user)
         {
-            var id = (await user.GetPropertyAsync(KnownUserProperties.PrincipalName)).ToString();
-            return id;
+            return (await user.GetPropertyAsync(KnownUserProperties.PrincipalName)).ToString();
         }
 
         private static async Task<User> GetCurrentUser()
